@@ -79,7 +79,6 @@ namespace Zaldalia.Flare
 
                 if (_ribbonButton != null) _ribbonButton.IsEnabled = false;
 
-                _host?.Dispose();
                 Log.Info("Stop: plugin deactivated");
             }
             catch (Exception ex)

@@ -188,28 +188,33 @@ namespace Zaldalia.Flare
                     return;
                 }
 
-                SetLoaderDllFolderPathOnce();
-
-                var userDataFolder = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "Zaldalia", "FlareWebView2");
-
-                var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
-                await _webView.EnsureCoreWebView2Async(environment);
-
                 var core = _webView.CoreWebView2;
-                core.AddHostObjectToScript("zaldaliaHost", _bridge);
-                // Alias for the single bridge object.
-                await core.AddScriptToExecuteOnDocumentCreatedAsync(
-                    "window.ZaldaliaHost = chrome.webview.hostObjects.sync.zaldaliaHost;");
-                core.NewWindowRequested += OnNewWindowRequested;
-                core.Settings.AreDevToolsEnabled = true;
+                // On Retry after a failed navigation the core is already set up: only navigate again.
+                if (core == null)
+                {
+                    SetLoaderDllFolderPathOnce();
+
+                    var userDataFolder = Path.Combine(
+                        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                        "Zaldalia", "FlareWebView2");
+
+                    var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
+                    await _webView.EnsureCoreWebView2Async(environment);
+
+                    core = _webView.CoreWebView2;
+                    core.AddHostObjectToScript("zaldaliaHost", _bridge);
+                    // Alias for the single bridge object.
+                    await core.AddScriptToExecuteOnDocumentCreatedAsync(
+                        "window.ZaldaliaHost = chrome.webview.hostObjects.sync.zaldaliaHost;");
+                    core.NewWindowRequested += OnNewWindowRequested;
+                    core.Settings.AreDevToolsEnabled = true;
+                }
 
                 HideErrorPanel();
-                _coreReady = true;
                 var url = PluginUrl.Resolve();
                 core.Navigate(url);
-                Log.Info($"WebView2 initialized (runtime {environment.BrowserVersionString}), url={url}");
+                _coreReady = true;
+                Log.Info($"WebView2 initialized (runtime {core.Environment.BrowserVersionString}), url={url}");
             }
             catch (Exception ex)
             {

@@ -24,7 +24,6 @@ namespace B3.PluginAPIKit
     {
         IEditorContext GetEditorContext();
         INavContext GetNavContext();
-        void Dispose();
     }
 
     public interface IEditorContext
