@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 using System.Windows;
 using B3.PluginAPIKit;
-using MenuItem = System.Windows.Controls.MenuItem;
 using Button = System.Windows.Controls.Button;
 
 namespace Zaldalia.Flare

@@ -93,7 +93,7 @@ namespace Zaldalia.Flare
             {
                 dpiScale = graphics.DpiX / 96f;
             }
-            var screen = Screen.FromControl(Owner ?? (Control)this).WorkingArea;
+            var screen = Screen.FromControl(Owner ?? this).WorkingArea;
             var width = Math.Min((int)(480 * dpiScale), screen.Width - 40);
             var height = Math.Min((int)(860 * dpiScale), screen.Height - 40);
             ClientSize = new Drawing.Size(width, height);
